@@ -48,17 +48,16 @@ namespace Example
             {
                 string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 float[] numbers = new float[Math.Max(words.Length - 1, 0)];
-                string command = words.Length == 0 ? "" : words[0];
-                bool parsed = command == "key" || words.Skip(1).Select((w, i) => float.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out numbers[i])).All(ok => ok);
+                bool parsed = words.Skip(1).Select((w, i) => float.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out numbers[i])).All(ok => ok);
+                string command = words.Length == 0 || !parsed ? "" : words[0];
 
-                if (command == "key" && words.Length == 2 && Enum.TryParse(words[1], out KeyCode key)) Input.keysDown.Add(key);
-                else if (!parsed) Console.WriteLine($"Not a number in: {line}");
+                if (words.Length == 2 && words[0] == "key" && Enum.TryParse(words[1], out KeyCode key)) Input.keysDown.Add(key);
                 else if (command == "mouse" && numbers.Length == 2) Input.mouseDelta = new Vector2(numbers[0], numbers[1]);
                 else if (command == "climb" && numbers.Length == 1) Climb(level, numbers[0]);
                 else if (command == "frames" && numbers.Length == 1) Frames(level, (int)numbers[0]);
                 else if (command == "recenter" && numbers.Length == 1) level.GameManager.SetWorldOffset(numbers[0]);
                 else if (command == "newworld" && numbers.Length == 3) Level.Make<WorldLoader>(new Vector3(numbers[0], numbers[1], numbers[2]));
-                else Console.WriteLine($"Unknown command or key: {line}");
+                else Console.WriteLine($"Unknown command, key or number: {line}");
             }
         }
 
