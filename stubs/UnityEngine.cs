@@ -211,7 +211,7 @@ namespace UnityEngine
         private readonly List<Transform> children = new List<Transform>();
         private Transform parentTransform;
 
-        public Vector3 localPosition;
+        private Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
 
         public Transform parent
