@@ -13,7 +13,7 @@ namespace qOmniGravityMod.Tests
     // frames as the engine does. All tests share static state, so they stay in this one class.
     public class PluginTests : IDisposable
     {
-        private const string ConfigPath = "BepInEx/config/q.whiteknuckle.omnigravity.cfg";
+        private static readonly string ConfigPath = "BepInEx/config/" + Plugin.Guid + ".cfg";
 
         private readonly StringWriter log = new StringWriter();
         private readonly Level level;
