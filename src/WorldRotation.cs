@@ -16,7 +16,7 @@ namespace qOmniGravityMod
         private static readonly AccessTools.FieldRef<CL_GameManager, float> WorldOffsetRef =
             AccessTools.FieldRefAccess<CL_GameManager, float>("currentWorldOffset");
 
-        internal static bool IsRotated => Mathf.Abs(appliedAngle) > 0.01f;
+        internal static bool IsRotated => Mathf.Abs(Mathf.DeltaAngle(0f, appliedAngle)) > 0.01f;
 
         // Heights are measured in tower-local space, with the tower's origin as zero.
         internal static Transform Tower =>
@@ -66,7 +66,7 @@ namespace qOmniGravityMod
             float angleDelta = targetAngle - appliedAngle;
 
             // While settling back to level, steps below the minimum are still applied.
-            bool settling = Mathf.Abs(targetAngle) < 0.01f && Mathf.Abs(appliedAngle) > 0f;
+            bool settling = Mathf.Abs(Mathf.DeltaAngle(0f, targetAngle)) < 0.01f && Mathf.Abs(appliedAngle) > 0f;
 
             // Deltas smaller than MinStepDegrees wait and build up over frames. Example: with 0.1
             // as the minimum, 0.03 per frame is applied about every fourth frame.

@@ -111,13 +111,14 @@ namespace UnityEngine
         public static float Cos(float f) => MathF.Cos(f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Math.Clamp(t, 0f, 1f);
 
-        public static float LerpAngle(float a, float b, float t)
+        // The gap is wrapped into -180..180, so an angle takes the short way round.
+        public static float DeltaAngle(float current, float target)
         {
-            // The gap is wrapped into -180..180, so the angle takes the short way round.
-            float delta = (b - a) % 360f;
-            delta -= delta > 180f ? 360f : delta < -180f ? -360f : 0f;
-            return Lerp(a, a + delta, t);
+            float delta = (target - current) % 360f;
+            return delta - (delta > 180f ? 360f : delta < -180f ? -360f : 0f);
         }
+
+        public static float LerpAngle(float a, float b, float t) => Lerp(a, a + DeltaAngle(a, b), t);
     }
 
     public static class Time

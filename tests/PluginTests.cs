@@ -302,6 +302,16 @@ namespace qOmniGravityMod.Tests
             Assert.Contains("[Warning:qOmniGravityMod] Skipped world recentering by 50", log.ToString());
             AssertNear(0f, 250f, level.Tower.transform.position);
             Assert.Equal(100f, WorldRotation.GetTowerHeight(), 0.01f);
+
+            // Past a full turn, Normal eases to -360, which is level again.
+            Plugin.Mode.Value = OmniMode.HeightRotation;
+            Plugin.MetersPerHalfTurn.Value = 40f;
+            Frames(1);
+            Plugin.Mode.Value = OmniMode.Normal;
+            Plugin.SmoothSpeed.Value = 2f;
+            Frames(600);
+            level.GameManager.SetWorldOffset(50f);
+            AssertNear(0f, -100f, level.Tower.transform.position);
         }
     }
 }
