@@ -97,9 +97,9 @@ namespace qOmniGravityMod
             List<GameObject> skyboxes = WorldLoader.SkyboxManager.activeSkyboxes;
             if (skyboxes != null)
             {
-                foreach (GameObject gameObject in skyboxes)
-                    if (gameObject != null && !gameObject.transform.IsChildOf(tower))
-                        RotateAround(gameObject.transform, q, pivot);
+                foreach (GameObject skybox in skyboxes)
+                    if (skybox != null && !skybox.transform.IsChildOf(tower))
+                        RotateAround(skybox.transform, q, pivot);
             }
 
             // Root-level entities are not part of the tower, so they are turned separately along
